@@ -35,7 +35,8 @@ public class LeftoversTests : IDisposable
 
     /// <summary>
     /// Zebrapad, by Stripe Works Ltd, with its leftovers; Zebrapad Sync, another listed program
-    /// whose folder matches by name; an entry without DisplayName; a packaged app.
+    /// whose folder matches by name; Stripe Clock, whose settings share the publisher key; an
+    /// entry without DisplayName; a packaged app.
     /// </summary>
     static void LayOutZebrapad()
     {
@@ -44,10 +45,13 @@ public class LeftoversTests : IDisposable
         Key(Uninstall + "Zebrapad_is1", "InstallLocation", ProgramDir);
         Key(Uninstall32 + "ZebrapadSync", "DisplayName", "Zebrapad Sync");
         Key(Uninstall32 + "ZebrapadSync", "InstallLocation", SyncDir);
+        Key(Uninstall + "StripeClock", "DisplayName", "Stripe Clock");
         Key(Uninstall + "KB000", "Publisher", "Stripe Works Ltd");
         Key(Packages + Package, "DisplayName", "@{" + Package + "?ms-resource://Stripe.Zebranote/Resources/Name}");
         Key(Packages + Package, "PackageRootFolder", @"C:\Program Files\WindowsApps\" + Package);
         Key(@"SOFTWARE\Zebrapad", "Theme", "dark");
+        Key(@"SOFTWARE\Stripe Works\Zebrapad", "Zoom", "100");
+        Key(@"SOFTWARE\Stripe Works\Stripe Clock", "Alarm", "7:00");
         Key(Run, "Zebrapad", "\"" + ProgramDir + "/zebrapad.exe\" /tray");
 
         File(Path.Combine(ProgramDir, "zebrapad.exe"), 3000);
@@ -59,13 +63,15 @@ public class LeftoversTests : IDisposable
 
     public void Dispose()
     {
-        foreach (string key in new string[] { Uninstall + "Zebrapad_is1", Uninstall32 + "ZebrapadSync", Uninstall + "KB000",
-                                              Packages + Package, @"SOFTWARE\Zebrapad", @"SOFTWARE\Quokkapad" })
+        foreach (string key in new string[] { Uninstall + "Zebrapad_is1", Uninstall32 + "ZebrapadSync", Uninstall + "StripeClock",
+                                              Uninstall + "KB000", Packages + Package, @"SOFTWARE\Zebrapad",
+                                              @"SOFTWARE\Stripe Works", @"SOFTWARE\Quokkapad" })
             Registry.CurrentUser.DeleteSubKeyTree(key, false);
         using (RegistryKey run = Registry.CurrentUser.CreateSubKey(Run))
         {
             run.DeleteValue("Zebrapad", false);
             run.DeleteValue("Quokkapad", false);
+            run.DeleteValue("Quokkapad Tray", false);
         }
         foreach (string dir in new string[] { ProgramDir, SyncDir, Path.Combine(Local, "Stripe Works"),
                                               Path.Combine(Config, "Zebrapad"), Path.Combine(Config, "Quokkapad"),
@@ -118,8 +124,8 @@ public class LeftoversTests : IDisposable
         List<Leftover> found = Leftovers.Scan(Find(entries, "Zebrapad_is1"), entries);
 
         List<string> seen = found.ConvertAll(delegate(Leftover l) { return l.Where + " | " + l.Display; });
-        // The product folder inside the publisher folder goes with it, and Zebrapad Sync's
-        // folder is not offered although its name matches.
+        // The product folder inside the publisher folder goes with it, Zebrapad Sync's folder is
+        // not offered although its name matches, and Stripe Clock keeps the publisher key.
         Assert.Equal(new string[] {
             "Program folder | " + ProgramDir,
             "Cache and settings (publisher folder, now empty) | " + Path.Combine(Local, "Stripe Works"),
@@ -127,6 +133,7 @@ public class LeftoversTests : IDisposable
             "Desktop shortcut | " + Path.Combine(Desktop, "Zebrapad.lnk"),
             @"Starts with Windows | HKEY_CURRENT_USER\" + Run + " : Zebrapad",
             @"Installed-programs list | HKEY_CURRENT_USER\" + Uninstall + "Zebrapad_is1",
+            @"Settings | HKEY_CURRENT_USER\SOFTWARE\Stripe Works\Zebrapad",
             @"Settings | HKEY_CURRENT_USER\SOFTWARE\Zebrapad",
         }, seen.ToArray(), StringComparer.OrdinalIgnoreCase);
         Assert.All(found, delegate(Leftover l) { Assert.False(l.Selected); });
@@ -143,33 +150,28 @@ public class LeftoversTests : IDisposable
         File(Path.Combine(Desktop, "Quokkapad.lnk"), 10);
         Key(@"SOFTWARE\Quokkapad\Window", "Left", "40");
         Key(Run, "Quokkapad", "quokkapad.exe");
+        Key(Run, "Quokkapad Tray", "quokkapad.exe /tray");
 
         List<Leftover> found = Leftovers.Scan(e, new List<AppEntry> { e });
-        Assert.Equal(5, found.Count);
+        Assert.Equal(6, found.Count);
         foreach (Leftover l in found) l.Selected = !l.Path.EndsWith(".lnk");
         // This one vanishes between the scan and the removal.
         Directory.Delete(Path.Combine(Local, "Quokkapad"), true);
 
         string backups = Leftovers.BackupFolderFor(e);
         List<string> log = new List<string>();
-        Assert.Equal(3, Leftovers.Remove(found, true, backups, log));
+        Assert.Equal(4, Leftovers.Remove(found, true, backups, log));
 
         Assert.False(Directory.Exists(Path.Combine(Config, "Quokkapad")));
         Assert.True(System.IO.File.Exists(Path.Combine(Desktop, "Quokkapad.lnk")));
         using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Quokkapad")) Assert.Null(key);
         using (RegistryKey run = Registry.CurrentUser.OpenSubKey(Run)) Assert.Null(run.GetValue("Quokkapad"));
-        Assert.Contains("[HKEY_CURRENT_USER\\SOFTWARE\\Quokkapad\\Window]\r\n\"Left\"=\"40\"",
-                        Backup(backups, "SOFTWARE_Quokkapad.reg"), StringComparison.OrdinalIgnoreCase);
-        Assert.Contains("\"Quokkapad\"=\"quokkapad.exe\"", Backup(backups, "SOFTWARE_Microsoft_Windows_CurrentVersion_Run.reg"));
+        string saved = string.Join("", Array.ConvertAll(Directory.GetFiles(backups), System.IO.File.ReadAllText));
+        Assert.Contains("[HKEY_CURRENT_USER\\SOFTWARE\\Quokkapad\\Window]\r\n\"Left\"=\"40\"", saved, StringComparison.OrdinalIgnoreCase);
+        // Each startup value keeps the export of the Run key taken before it went.
+        Assert.Contains("\"Quokkapad\"=\"quokkapad.exe\"", saved);
+        Assert.Contains("\"Quokkapad Tray\"=\"quokkapad.exe /tray\"", saved);
         Assert.StartsWith(Path.Combine(Local, "Quokkapad") + ": ", Assert.Single(log));
-    }
-
-    static string Backup(string folder, string name)
-    {
-        foreach (string file in Directory.GetFiles(folder))
-            if (Path.GetFileName(file).Equals(name, StringComparison.OrdinalIgnoreCase))
-                return System.IO.File.ReadAllText(file);
-        return "";
     }
 
     [Fact]

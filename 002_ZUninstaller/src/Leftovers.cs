@@ -82,8 +82,7 @@ namespace ZUninstaller
 
         /// <summary>
         /// Returns candidate leftovers for e, with nothing selected for removal here. The others
-        /// list supplies the install folders that must not be offered and the product names that
-        /// keep a publisher registry branch alive.
+        /// list supplies the install folders that must not be offered.
         /// </summary>
         public static List<Leftover> Scan(AppEntry e, List<AppEntry> others)
         {
@@ -326,9 +325,8 @@ namespace ZUninstaller
                             // it: same reasoning as publisher folders, same three-letter floor.
                             if (pubKey.Length < 3 || ck != pubKey) continue;
 
-                            // Inside the publisher key, products owned by other listed programs
-                            // are not counted as other content. Only unrelated subkeys keep
-                            // hasOthers false from becoming true.
+                            // Inside the publisher key, every subkey that is not ours counts as
+                            // other content, products owned by other listed programs included.
                             using (RegistryKey pub = rootKey.OpenSubKey(child))
                             {
                                 if (pub == null) continue;
@@ -341,7 +339,7 @@ namespace ZUninstaller
                                         hasOurs = true;
                                         Add(found, seen, RegKey(hive, root + "\\" + child + "\\" + product, "Settings"));
                                     }
-                                    else if (!OwnedByRemoved(product, others)) hasOthers = true;
+                                    else hasOthers = true;
                                 }
                                 // The branch is offered only if it also has no values of its own.
                                 // Its subkeys are exported and deleted with it, so this decides
@@ -689,13 +687,16 @@ namespace ZUninstaller
             try
             {
                 Directory.CreateDirectory(backupDir);
-                // The file name is the key path with backslashes turned into underscores, keeping
-                // the last 80 characters. SOFTWARE\Vendor\Product becomes
-                // SOFTWARE_Vendor_Product.reg, and a later export of the same path overwrites it
-                // through /y.
+                // The file name is the hive, then the key path with backslashes turned into
+                // underscores and, for a startup value, the value name, keeping the last 80
+                // characters of path and value. HKCU SOFTWARE\Vendor\Product becomes
+                // HKCU_SOFTWARE_Vendor_Product.reg, and a later export of the same item overwrites
+                // it through /y.
                 string leaf = item.SubKey.Replace('\\', '_');
+                if (item.Kind == LeftoverKind.RegistryValue) leaf += "_" + item.ValueName;
+                foreach (char c in Path.GetInvalidFileNameChars()) leaf = leaf.Replace(c, '_');
                 if (leaf.Length > 80) leaf = leaf.Substring(leaf.Length - 80);
-                string file = Path.Combine(backupDir, leaf + ".reg");
+                string file = Path.Combine(backupDir, (item.Hive == RegistryHive.LocalMachine ? "HKLM_" : "HKCU_") + leaf + ".reg");
                 // For a startup value this exports the whole Run key that holds it, not just the
                 // value.
                 string spec = (item.Hive == RegistryHive.LocalMachine ? "HKLM\\" : "HKCU\\") + item.SubKey;
