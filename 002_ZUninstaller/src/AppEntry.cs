@@ -10,7 +10,7 @@ namespace ZUninstaller
     /// </summary>
     class AppEntry
     {
-        const string UninstallPath = @"\Microsoft\Windows\CurrentVersion\Uninstall";
+        public const string UninstallPath = @"\Microsoft\Windows\CurrentVersion\Uninstall";
         const string PackagesPath = @"Software\Classes\Local Settings\Software\Microsoft\Windows\" +
                                     @"CurrentVersion\AppModel\Repository\Packages";
 

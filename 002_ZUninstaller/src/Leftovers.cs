@@ -692,14 +692,15 @@ namespace ZUninstaller
                 // characters of path and value. HKCU SOFTWARE\Vendor\Product becomes
                 // HKCU_SOFTWARE_Vendor_Product.reg, and a later export of the same item overwrites
                 // it through /y.
+                string hive = item.Hive == RegistryHive.LocalMachine ? "HKLM" : "HKCU";
                 string leaf = item.SubKey.Replace('\\', '_');
                 if (item.Kind == LeftoverKind.RegistryValue) leaf += "_" + item.ValueName;
                 foreach (char c in Path.GetInvalidFileNameChars()) leaf = leaf.Replace(c, '_');
                 if (leaf.Length > 80) leaf = leaf.Substring(leaf.Length - 80);
-                string file = Path.Combine(backupDir, (item.Hive == RegistryHive.LocalMachine ? "HKLM_" : "HKCU_") + leaf + ".reg");
+                string file = Path.Combine(backupDir, hive + "_" + leaf + ".reg");
                 // For a startup value this exports the whole Run key that holds it, not just the
                 // value.
-                string spec = (item.Hive == RegistryHive.LocalMachine ? "HKLM\\" : "HKCU\\") + item.SubKey;
+                string spec = hive + "\\" + item.SubKey;
                 // Both arguments are wrapped in double quotes, so a path containing one is not
                 // exported at all.
                 if (spec.IndexOf('"') >= 0 || file.IndexOf('"') >= 0) return;

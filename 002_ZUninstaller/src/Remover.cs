@@ -25,7 +25,7 @@ namespace ZUninstaller
             // WOW6432Node in the path.
             string tree = e.View == RegistryView.Registry32 ? @"SOFTWARE\WOW6432Node" : "SOFTWARE";
             using (RegistryKey baseKey = RegistryKey.OpenBaseKey(e.Hive, RegistryView.Registry64))
-            using (RegistryKey key = baseKey.OpenSubKey(tree + @"\Microsoft\Windows\CurrentVersion\Uninstall\" + e.KeyName))
+            using (RegistryKey key = baseKey.OpenSubKey(tree + AppEntry.UninstallPath + "\\" + e.KeyName))
                 return key != null;
         }
     }
