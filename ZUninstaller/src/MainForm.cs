@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ZForms = System.Windows.Forms;
+using System.Windows.Forms;
 
 namespace ZUninstaller
 {
@@ -8,12 +8,12 @@ namespace ZUninstaller
     /// The installed programs on the left; the leftovers of the selected one on the right, each
     /// with a tick box, and the buttons that find and remove them.
     /// </summary>
-    class MainForm : ZForms.Form
+    class MainForm : Form
     {
         readonly List<AppEntry> entries;
-        readonly ZForms.ListBox programs = new ZForms.ListBox();
-        readonly ZForms.ListView found = new ZForms.ListView();
-        readonly ZForms.CheckBox recycle = new ZForms.CheckBox();
+        readonly ListBox programs = new ListBox();
+        readonly ListView found = new ListView();
+        readonly CheckBox recycle = new CheckBox();
         List<Leftover> items = new List<Leftover>();
         AppEntry scanned;
 
@@ -27,21 +27,21 @@ namespace ZUninstaller
 
             Text = "ZUninstaller";
             ClientSize = new System.Drawing.Size(900, 520);
-            StartPosition = ZForms.FormStartPosition.CenterScreen;
+            StartPosition = FormStartPosition.CenterScreen;
 
-            programs.Dock = ZForms.DockStyle.Left;
+            programs.Dock = DockStyle.Left;
             programs.Width = 280;
             foreach (AppEntry e in entries) programs.Items.Add(e.Name);
 
-            found.Dock = ZForms.DockStyle.Fill;
-            found.View = ZForms.View.Details;
+            found.Dock = DockStyle.Fill;
+            found.View = View.Details;
             found.CheckBoxes = true;
             found.FullRowSelect = true;
             found.Columns.Add("Where", 170);
             found.Columns.Add("What", 330);
-            found.Columns.Add("Size", 90, ZForms.HorizontalAlignment.Right);
+            found.Columns.Add("Size", 90, HorizontalAlignment.Right);
 
-            var find = new ZForms.Button();
+            var find = new Button();
             find.Text = "Find leftovers";
             find.AutoSize = true;
             find.Click += delegate { OnFind(); };
@@ -50,26 +50,26 @@ namespace ZUninstaller
             recycle.Checked = true;
             recycle.AutoSize = true;
 
-            var remove = new ZForms.Button();
+            var remove = new Button();
             remove.Text = "Remove";
             remove.AutoSize = true;
             remove.Click += delegate { OnRemove(); };
 
-            var bar = new ZForms.FlowLayoutPanel();
-            bar.Dock = ZForms.DockStyle.Bottom;
+            var bar = new FlowLayoutPanel();
+            bar.Dock = DockStyle.Bottom;
             bar.AutoSize = true;
-            bar.Padding = new ZForms.Padding(6);
-            bar.Controls.AddRange(new ZForms.Control[] { find, recycle, remove });
+            bar.Padding = new Padding(6);
+            bar.Controls.AddRange(new Control[] { find, recycle, remove });
 
             // Docking works from the last control added, so the list that fills comes first.
-            Controls.AddRange(new ZForms.Control[] { found, programs, bar });
+            Controls.AddRange(new Control[] { found, programs, bar });
         }
 
         void OnFind()
         {
             if (programs.SelectedIndex < 0)
             {
-                ZForms.MessageBox.Show(this, "Pick a program from the list first.", Text);
+                MessageBox.Show(this, "Pick a program from the list first.", Text);
                 return;
             }
             scanned = entries[programs.SelectedIndex];
@@ -81,7 +81,7 @@ namespace ZUninstaller
             items = list;
             found.Items.Clear();
             foreach (Leftover item in items)
-                found.Items.Add(new ZForms.ListViewItem(new string[] {
+                found.Items.Add(new ListViewItem(new string[] {
                     item.Where, item.Display, item.IsRegistry ? "" : (item.Bytes / 1024).ToString("N0") + " KB" }));
         }
 
@@ -91,7 +91,7 @@ namespace ZUninstaller
             for (int i = 0; i < items.Count; i++) items[i].Selected = found.Items[i].Checked;
             List<string> log = new List<string>();
             int done = Leftovers.Remove(items, recycle.Checked, Leftovers.BackupFolderFor(scanned), log);
-            ZForms.MessageBox.Show(this, done + " item(s) removed." +
+            MessageBox.Show(this, done + " item(s) removed." +
                 (log.Count > 0 ? "\n\n" + string.Join("\n", log.ToArray()) : ""), Text);
             ShowLeftovers(Leftovers.Scan(scanned, entries));
         }

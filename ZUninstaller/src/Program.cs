@@ -1,5 +1,5 @@
 using System;
-using ZForms = System.Windows.Forms;
+using System.Windows.Forms;
 
 namespace ZUninstaller
 {
@@ -9,9 +9,9 @@ namespace ZUninstaller
         static void Main()
         {
             // This must be set before the first control is created.
-            ZForms.Application.EnableVisualStyles();
-            ZForms.Application.SetCompatibleTextRenderingDefault(false);
-            ZForms.Application.Run(new MainForm(AppEntry.ReadInstalled()));
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
+            Application.Run(new MainForm(AppEntry.ReadInstalled()));
         }
     }
 }

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
-using ZForms = System.Windows.Forms;
+using System.Windows.Forms;
 
 namespace ZUninstallerSetup
 {
@@ -29,31 +29,31 @@ namespace ZUninstallerSetup
 
             // Same EXE plays both roles: the copy installed as Uninstall.exe
             // uninstalls by default.
-            if (Path.GetFileName(ZForms.Application.ExecutablePath).Equals("Uninstall.exe",
+            if (Path.GetFileName(Application.ExecutablePath).Equals("Uninstall.exe",
                     StringComparison.OrdinalIgnoreCase)) uninstall = true;
 
             // Sharp at native resolution instead of being bitmap-stretched.
             SetProcessDPIAware();
             // This must be set before the first control is created.
-            ZForms.Application.EnableVisualStyles();
-            ZForms.Application.SetCompatibleTextRenderingDefault(false);
+            Application.EnableVisualStyles();
+            Application.SetCompatibleTextRenderingDefault(false);
 
             if (uninstall)
             {
                 // The exit code is 1 when the user declines and 0 after removal.
                 if (!silent &&
-                    ZForms.MessageBox.Show("Remove ZUninstaller from this PC?\n\n" +
+                    MessageBox.Show("Remove ZUninstaller from this PC?\n\n" +
                         "The registry backups it made for you are kept.",
                         "Uninstall ZUninstaller",
-                        ZForms.MessageBoxButtons.YesNo, ZForms.MessageBoxIcon.Question)
-                    != ZForms.DialogResult.Yes)
+                        MessageBoxButtons.YesNo, MessageBoxIcon.Question)
+                    != DialogResult.Yes)
                     return 1;
 
                 // Uninstall returns right after starting the delayed folder removal.
                 Installer.Uninstall();
                 if (!silent)
-                    ZForms.MessageBox.Show("ZUninstaller was removed.", "Uninstall ZUninstaller",
-                        ZForms.MessageBoxButtons.OK, ZForms.MessageBoxIcon.Information);
+                    MessageBox.Show("ZUninstaller was removed.", "Uninstall ZUninstaller",
+                        MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return 0;
             }
 
@@ -64,7 +64,7 @@ namespace ZUninstallerSetup
                 return 0;
             }
 
-            ZForms.Application.Run(new SetupForm());
+            Application.Run(new SetupForm());
             return 0;
         }
     }
